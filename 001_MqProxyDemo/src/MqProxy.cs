@@ -25,7 +25,7 @@ namespace MqProxyDemo
 
         /// <summary>
         /// Text messages return their Text and unknown kinds return the type name plus a note; byte
-        /// messages return the initial content.
+        /// messages return their bytes as BitConverter.ToString text.
         /// </summary>
         private string MessageParse(IMessage message)
         {
@@ -33,10 +33,10 @@ namespace MqProxyDemo
             if (message is IBytesMessage)
             {
                 IBytesMessage m = (IBytesMessage)message;
-                byte[] body = BitConverter.GetBytes(m.BodyLength);
+                byte[] body = new byte[m.BodyLength];
                 m.ReadBytes(body);
 
-                string bodystr = BitConverter.ToString(body);
+                content = BitConverter.ToString(body);
             }
             else if (message is ITextMessage)
             {

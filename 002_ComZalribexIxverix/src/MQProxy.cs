@@ -109,6 +109,8 @@ namespace Com.Zalribex.Ixverix
                         {
                             mqWorker.StopListener();
                         }
+                        mqWorkers.Clear();
+                        replicaWorkers.Clear();
                         return;
                     }
                     foreach (MQWorker mqWorker in mqWorkers.Values)
