@@ -21,7 +21,7 @@ namespace Com.Zalribex.Ixverix
             {
                 return;
             }
-            if (!_nsHost.StartsWith("http://"))
+            if (!_nsHost.StartsWith("http://") && !_nsHost.StartsWith("https://"))
             {
                 _nsHost = "http://" + _nsHost;
             }

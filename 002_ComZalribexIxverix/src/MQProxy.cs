@@ -21,7 +21,7 @@ namespace Com.Zalribex.Ixverix
         public static void RegisterQueueListener(string queueName, CommonListener.OnMessage callback)
         {
             // The first registration for a queue name wins; later ones are ignored. Registering
-            // after StartListener has no effect until a reconnect.
+            // after StartListener has no effect until the next StartListener.
             if (!Listeners.ContainsKey(queueName))
             {
                 Listeners.Add(queueName, callback);
@@ -62,9 +62,10 @@ namespace Com.Zalribex.Ixverix
             {
                 return;
             }
-            // Only raises the flag; the monitor thread closes the workers within about 500 ms,
-            // asynchronously.
+            // Raises the flag and waits for the monitor thread, which closes the workers within
+            // about 500 ms, so that a following StartListener finds none left.
             toStop = true;
+            thread.Join();
             thread = null;
         }
         private static void InitParameter()
@@ -113,8 +114,9 @@ namespace Com.Zalribex.Ixverix
                         replicaWorkers.Clear();
                         return;
                     }
-                    foreach (MQWorker mqWorker in mqWorkers.Values)
+                    foreach (string queueName in mqWorkers.Keys)
                     {
+                        MQWorker mqWorker = mqWorkers[queueName];
                         if (mqWorker != null)
                         {
                             if (mqWorker.IsStop())
@@ -122,19 +124,15 @@ namespace Com.Zalribex.Ixverix
                                 Console.Write("------re connect . ------ \r\n");
                                 mqWorker.StopListener();
                                 Thread.Sleep(200);
-                                // Every worker is created for a single queue, yet this
-                                // re-registers all queues on it. With more than one queue, the
-                                // worker then listens to all of them.
-                                foreach (string queueName in Listeners.Keys)
-                                {
-                                    mqWorker.RegisterQueueListener(mqParameter, queueName, Listeners[queueName]);
-                                }
+                                // Every worker is created for a single queue and listens to it alone.
+                                mqWorker.RegisterQueueListener(mqParameter, queueName, Listeners[queueName]);
                                 mqWorker.StartListener();
                             }
                         }
                     }
-                    foreach (MQWorker mqWorker in replicaWorkers.Values)
+                    foreach (string queueName in replicaWorkers.Keys)
                     {
+                        MQWorker mqWorker = replicaWorkers[queueName];
                         if (mqWorker != null)
                         {
                             if (mqWorker.IsStop())
@@ -142,10 +140,7 @@ namespace Com.Zalribex.Ixverix
                                 Console.Write("------replicaWorker reconnect . ------ \r\n");
                                 mqWorker.StopListener();
                                 Thread.Sleep(200);
-                                foreach (string queueName in Listeners.Keys)
-                                {
-                                    mqWorker.RegisterQueueListener(replicaParameter, queueName, Listeners[queueName]);
-                                }
+                                mqWorker.RegisterQueueListener(replicaParameter, queueName, Listeners[queueName]);
                                 mqWorker.StartListener();
                             }
                         }

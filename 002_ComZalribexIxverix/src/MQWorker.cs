@@ -5,7 +5,7 @@ using IBM.XMS;
 namespace Com.Zalribex.Ixverix
 {
     /// <summary>
-    /// Holds one connection and one session to a single queue manager, plus one listener thread per
+    /// Holds one connection to a single queue manager, plus one session and one listener thread per
     /// registered queue name.
     /// </summary>
     class MQWorker
@@ -17,6 +17,9 @@ namespace Com.Zalribex.Ixverix
         private Dictionary<string, ListenerThread> threads = new Dictionary<string, ListenerThread>();
         public void RegisterQueueListener(MQParameter mqParameter ,string queueName, CommonListener.OnMessage callback)
         {
+            // A session serves one thread, and its client acknowledge covers every message it has
+            // received, so each queue gets a session of its own.
+            sessionWMQ = null;
             sessionWMQ = GetDestination(mqParameter);
             // threads.Add throws if the same queue name is registered twice before StopListener
             // clears the map.
@@ -77,11 +80,18 @@ namespace Com.Zalribex.Ixverix
                 lThread.commonListener.onMessage = null;
             }
             threads.Clear();
-            // Close errors are ignored so the fields are still reset to null, which forces a fresh
-            // connection on the next register.
+            // Close errors are ignored so the connection is still closed, with the sessions of the
+            // other queues, and the fields are reset to null, which forces a fresh connection on the
+            // next register.
             try
             {
                 sessionWMQ.Dispose();
+            }
+            catch (Exception)
+            {
+            }
+            try
+            {
                 connectionWMQ.Close();
             }
             catch (Exception)

@@ -4,9 +4,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Com.Zalribex.Ixverix;
 using Com.Zalribex.Ixverix.MqProxy.Utils;
 using Com.Zalribex.Ixverix.Utils;
@@ -127,7 +129,7 @@ namespace MqProxy.Tests
             }
             finally
             {
-                Stop();
+                MQProxy.StopListener();
             }
             Assert.Equal(0, standIns.primary.Depth("Q.TEXT") + standIns.primary.Depth("Q.BYTES"));
             Assert.Equal(0, texts.Count + bytes.Count);
@@ -145,7 +147,7 @@ namespace MqProxy.Tests
             }
             finally
             {
-                Stop();
+                MQProxy.StopListener();
             }
         }
 
@@ -166,7 +168,7 @@ namespace MqProxy.Tests
             }
             finally
             {
-                Stop();
+                MQProxy.StopListener();
             }
         }
 
@@ -183,13 +185,21 @@ namespace MqProxy.Tests
                 AckService.CallServer("Q.NO.RECEIPT", new PlainMessage());
                 CfgHelper.Instance.AckUrl = "127.0.0.1:1/ack";
                 AckService.CallServer("Q.REFUSED", new PlainMessage());
+                TcpListener tlsServer = new TcpListener(IPAddress.Loopback, 14313);
+                tlsServer.Start();
+                Task<int> firstByte = Task.Run(() => { using (TcpClient client = tlsServer.AcceptTcpClient()) return client.GetStream().ReadByte(); });
+                CfgHelper.Instance.AckUrl = "https://127.0.0.1:14313/ack";
+                AckService.CallServer("Q.TLS", new PlainMessage());
+                tlsServer.Stop();
+                Assert.True(firstByte.Wait(5000));
+                Assert.Equal(0x16, firstByte.Result);
             }
             finally
             {
                 CfgHelper.Instance.AckUrl = ackUrl;
             }
             string added = File.ReadAllText(log).Substring((int)logged);
-            Assert.Single(added.Split('\n'), line => line.Contains("Call ack server error"));
+            Assert.Equal(2, added.Split('\n').Count(line => line.Contains("Call ack server error")));
         }
 
         [Fact]
@@ -209,7 +219,7 @@ namespace MqProxy.Tests
             }
             finally
             {
-                Stop();
+                MQProxy.StopListener();
             }
         }
 
@@ -218,10 +228,12 @@ namespace MqProxy.Tests
         {
             BlockingCollection<string> received = Listen("Q.RESTART");
             MQProxy.StartListener();
-            Stop();
+            MQProxy.StopListener();
             standIns.primary.Put("Q.RESTART", "text", null, Utf8("while stopped"));
             Thread.Sleep(1000);
             Assert.Equal(1, standIns.primary.Depth("Q.RESTART"));
+            MQProxy.StartListener();
+            MQProxy.StopListener();
             MQProxy.StartListener();
             try
             {
@@ -229,7 +241,7 @@ namespace MqProxy.Tests
             }
             finally
             {
-                Stop();
+                MQProxy.StopListener();
             }
         }
 
@@ -319,15 +331,6 @@ namespace MqProxy.Tests
             string content;
             Assert.True(received.TryTake(out content, 15000), "No message arrived.");
             return content;
-        }
-
-        /// <summary>
-        /// StopListener only raises a flag; the workers are closed within about 500 ms.
-        /// </summary>
-        private static void Stop()
-        {
-            MQProxy.StopListener();
-            Thread.Sleep(1500);
         }
 
         private static bool Eventually(Func<bool> condition)
