@@ -83,7 +83,7 @@ namespace MqProxy.Tests
         [Fact]
         public void DemoPrintsEachMessageUntilEnter()
         {
-            string demoDir = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "MqProxy.Tests"), "001_MqProxyDemo");
+            string demoDir = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "MqProxy.Tests"), "MqProxyDemo");
             QueueManager queueManager = new QueueManager(1431, "mqManager");
             queueManager.Start();
             ProcessStartInfo start = new ProcessStartInfo("mono", "MqProxyDemo.exe Q.DEMO")
