@@ -14,16 +14,16 @@ namespace Com.Zalribex.Ixverix
     {
         public static void CallServer(string destinationName, IMessage message)
         {
-            Stopwatch watchSP2 = new Stopwatch();
-            watchSP2.Start();
-            string _nsHost = CfgHelper.Instance.AckUrl;
-            if (string.IsNullOrEmpty(_nsHost))
+            Stopwatch watch = new Stopwatch();
+            watch.Start();
+            string ackUrl = CfgHelper.Instance.AckUrl;
+            if (string.IsNullOrEmpty(ackUrl))
             {
                 return;
             }
-            if (!_nsHost.StartsWith("http://") && !_nsHost.StartsWith("https://"))
+            if (!ackUrl.StartsWith("http://") && !ackUrl.StartsWith("https://"))
             {
-                _nsHost = "http://" + _nsHost;
+                ackUrl = "http://" + ackUrl;
             }
             // Values are formatted in without JSON escaping, so a quote in the queue name,
             // correlation id or domain yields malformed JSON. A null correlation id is sent as an
@@ -35,7 +35,7 @@ namespace Com.Zalribex.Ixverix
             // calling thread for long.
             HttpItem item = new HttpItem()
             {
-                URL = _nsHost, //URL     必需项
+                URL = ackUrl, //URL     必需项
                 Method = "post",//URL     可选项 默认为Get
                 IsToLower = false,//得到的HTML代码是否转成小写     可选项默认转小写
                 Postdata = param,//Post数据     可选项GET时不需要写
@@ -56,9 +56,8 @@ namespace Com.Zalribex.Ixverix
                 Console.WriteLine("Call ack server error. msg:" + result.Html);
                 Utils.LogUtil.Log("Call ack server error. msg:" + result.Html);
             }
-            watchSP2.Stop();
-            TimeSpan ts2 = watchSP2.Elapsed;
-            Console.WriteLine("Call ack server 总共花费{0}ms.", ts2.TotalMilliseconds);
+            watch.Stop();
+            Console.WriteLine("Call ack server 总共花费{0}ms.", watch.Elapsed.TotalMilliseconds);
         }
         /// <summary>
         /// Turns a millisecond Unix timestamp into UTC text with no zone suffix, e.g. 1000 becomes

@@ -81,8 +81,7 @@ namespace MqProxyDemo
                 cf.SetStringProperty(XMSC.WMQ_HOST_NAME, param.hostName);
                 cf.SetIntProperty(XMSC.WMQ_PORT, param.port);
                 cf.SetStringProperty(XMSC.WMQ_CHANNEL, param.channelName);
-                // Sets the connection mode as a raw integer rather than a named constant.
-                cf.SetIntProperty(XMSC.WMQ_CONNECTION_MODE, 1);
+                cf.SetIntProperty(XMSC.WMQ_CONNECTION_MODE, XMSC.WMQ_CM_CLIENT);
                 cf.SetStringProperty(XMSC.WMQ_QUEUE_MANAGER, param.queueManagerName);
             }
 
@@ -104,10 +103,10 @@ namespace MqProxyDemo
             var session = GetDestination(new MQParameter());
             destinationObj = session.CreateQueue(queueName);
             consumerObj = session.CreateConsumer(destinationObj);
-            CommonListener callback1 = new CommonListener() { destinationName = queueName,onMessage = callback};
-            // The listener delegate keeps callback1 reachable, so the CommonListener lives as long
-            // as the consumer holds it.
-            consumerObj.MessageListener = new MessageListener(callback1.OnMessageCallback);
+            CommonListener listener = new CommonListener() { destinationName = queueName,onMessage = callback};
+            // The MessageListener delegate keeps the CommonListener reachable for as long as the
+            // consumer holds it.
+            consumerObj.MessageListener = new MessageListener(listener.OnMessageCallback);
         }
 
         public void StartListener()

@@ -219,8 +219,7 @@ namespace Com.Zalribex.Ixverix.Utils
                 }
 
                 // The comparison is negated to give a descending order, newest first.
-                int cmpRslt = -x.LastWriteTime.CompareTo(y.LastWriteTime);
-                return cmpRslt;
+                return -x.LastWriteTime.CompareTo(y.LastWriteTime);
             }
         }
 

@@ -67,8 +67,7 @@ namespace Com.Zalribex.Ixverix.MqProxy.Utils
             // A null resolver stops the loader from fetching external DTDs or entities.
             doc.XmlResolver = null;
             doc.Load(path);
-            string _value = SafeGetItemValue(doc, key, string.Empty);
-            return _value;
+            return SafeGetItemValue(doc, key, string.Empty);
         }
 
         private  void InitCfg()
@@ -108,10 +107,9 @@ namespace Com.Zalribex.Ixverix.MqProxy.Utils
                 XmlNode node = doc.SelectSingleNode(xpath);
                 // Expects entries of the form <root><item key="..." value="..."/></root>. A
                 // missing node or missing value attribute gives the default.
-                string value = (node != null && node.Attributes["value"] != null)
+                return (node != null && node.Attributes["value"] != null)
                     ? node.Attributes["value"].Value
                     : defaultValue;
-                return value;
             }
             catch (Exception)
             {
